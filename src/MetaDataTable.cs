@@ -262,6 +262,8 @@ namespace Sage.Data.CRE
       this._fieldHash.Clear();
       this._badFields.Clear();
       this._allFieldData = null;
+      this._description = null;
+      this._fileName = null;
       if (this._primaryKeys != null)
       {
         this._primaryKeys.Clear();
