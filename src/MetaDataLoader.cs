@@ -159,12 +159,15 @@ namespace Sage.Data.CRE
       if (_instanceHash[key] == null)
       {
         t = new MetaDataTable(tableName, connectionType);
-        // The handler keeps this loader alive as long as the shared table entry exists.
-        t.RefreshMetaData += this.table_RefreshMetaData;
         _instanceHash[key] = t;
       }
 
-      return (IMetaDataTable)_instanceHash[key];
+      t = (IMetaDataTable)_instanceHash[key];
+      // Every loader that asks is subscribed once; the handler keeps it alive as long as the
+      // shared table entry exists.
+      t.RefreshMetaData -= this.table_RefreshMetaData;
+      t.RefreshMetaData += this.table_RefreshMetaData;
+      return t;
     }
 
     private string GetConnectionInfo(ConnectionType connectionType)

@@ -190,6 +190,10 @@ namespace Sage.Data.CRE.Tests
       List<object> senders = new List<object>();
       table.RefreshMetaData += senders.Add;
       this._loader.RefreshMetaData += senders.Add;
+      MetaDataLoader other = new MetaDataLoader();
+      other.GetMetaData("ARM_CUSTOMER");
+      other.GetMetaData("ARM_CUSTOMER");
+      other.RefreshMetaData += senders.Add;
       Assert.Equal("Customer name", table["NAME"].FieldDescription);
       Assert.Equal("Customers", table.Description);
 
@@ -199,7 +203,7 @@ namespace Sage.Data.CRE.Tests
       provider.Refresh();
       Assert.Equal("Client name", table["NAME"].FieldDescription);
       Assert.Equal("Clients", table.Description);
-      Assert.Equal(new object[] { provider, provider }, senders);
+      Assert.Equal(new object[] { provider, provider, provider }, senders);
     }
 
     [Fact]
