@@ -551,13 +551,13 @@ namespace Sage.Data.CRE
 
         try
         {
-          using (Stream xmlMappingStoragePathSchemaStream = File.Open(xmlMappingStoragePathSchema, FileMode.Open))
+          using (Stream xmlMappingStoragePathSchemaStream = File.OpenRead(xmlMappingStoragePathSchema))
           {
             dtEntityMapping.ReadXmlSchema(xmlMappingStoragePathSchemaStream);
 
             try
             {
-              using (Stream xmlMappingStoragePathStm = File.Open(xmlMappingStoragePath, FileMode.Open))
+              using (Stream xmlMappingStoragePathStm = File.OpenRead(xmlMappingStoragePath))
               {
                 dtEntityMapping.ReadXml(xmlMappingStoragePathStm);
 

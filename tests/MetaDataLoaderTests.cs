@@ -255,7 +255,13 @@ namespace Sage.Data.CRE.Tests
     [Fact]
     public void EntityId_MapsTheCorrespondenceCode()
     {
-      Assert.Equal(Guid.Parse("5d1f6a3e-8c2b-4e7a-9f10-2b6c4d8e1a01"), this._loader.GetMetaDataField("ARM_CUSTOMER.STATUS").EntityId);
+      // Another reader holding the mapping files open does not block this one.
+      using (File.OpenRead(Path.Combine(Data, "metadata", "EntityFieldCodeMapping.sch")))
+      using (File.OpenRead(Path.Combine(Data, "metadata", "EntityFieldCodeMapping.dta")))
+      {
+        Assert.Equal(Guid.Parse("5d1f6a3e-8c2b-4e7a-9f10-2b6c4d8e1a01"), this._loader.GetMetaDataField("ARM_CUSTOMER.STATUS").EntityId);
+      }
+
       Assert.Equal(Guid.Empty, this._loader.GetMetaDataField("ARM_CUSTOMER.NAME").EntityId);
     }
 
