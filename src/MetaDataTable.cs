@@ -210,9 +210,9 @@ namespace Sage.Data.CRE
       WorkingSet ws = new WorkingSet();
       ws.AddValue("@TableName", this._tableName);
       DataTable results = this._connection.GetDataTable("RAW_DB_COMMANDS", "Call sp_getTableMetaData [!string:@TableName]", ws);
-      // Both casts give null when the procedure sets no such property.
-      this._description = (string)results.ExtendedProperties["Description"];
-      this._fileName = (string)results.ExtendedProperties["FileName"];
+      // Both casts give null when the procedure returns no table or sets no such property.
+      this._description = (string)results?.ExtendedProperties["Description"];
+      this._fileName = (string)results?.ExtendedProperties["FileName"];
     }
 
     /// <summary>
