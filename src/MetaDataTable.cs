@@ -56,7 +56,7 @@ namespace Sage.Data.CRE
       WorkingSet ws = new WorkingSet();
       ws.AddValue("@TableName", this._tableName);
       ws.AddValue("@Type", this._connectionType == MetaDataLoader.ConnectionType.LegacySystemConnection ? "SYSTEM" : "DATA");
-      DataTable results = this._connection.GetDataTable("RAW_DB_COMMANDS", "Call sp_getSchemaData [!string:@TableName] [!string:@Type]", ws);
+      DataTable results = this._connection.GetDataTable(DataAccessor.RawCommandsGroup, "Call sp_getSchemaData [!string:@TableName] [!string:@Type]", ws);
       results.DefaultView.Sort = "FieldId";
       foreach (DataRowView drv in results.DefaultView)
       {
@@ -173,7 +173,7 @@ namespace Sage.Data.CRE
           ws.AddValue("@Type", this._connectionType == MetaDataLoader.ConnectionType.LegacySystemConnection ||
                                this._connectionType == MetaDataLoader.ConnectionType.CoreConnection ? "SYSTEM" : "DATA");
           ws.AddValue("@FieldName", string.Empty);
-          this._allFieldData = this._connection.GetDataTable("RAW_DB_COMMANDS", "Call sp_getFieldSchemaData [!string:@TableName] [!string:@Type] [!string:@FieldName]", ws);
+          this._allFieldData = this._connection.GetDataTable(DataAccessor.RawCommandsGroup, "Call sp_getFieldSchemaData [!string:@TableName] [!string:@Type] [!string:@FieldName]", ws);
         }
 
         if (this._allFieldData != null)
@@ -209,7 +209,7 @@ namespace Sage.Data.CRE
       this.EnsureConnection();
       WorkingSet ws = new WorkingSet();
       ws.AddValue("@TableName", this._tableName);
-      DataTable results = this._connection.GetDataTable("RAW_DB_COMMANDS", "Call sp_getTableMetaData [!string:@TableName]", ws);
+      DataTable results = this._connection.GetDataTable(DataAccessor.RawCommandsGroup, "Call sp_getTableMetaData [!string:@TableName]", ws);
       // Both casts give null when the procedure returns no table or sets no such property.
       this._description = (string)results?.ExtendedProperties["Description"];
       this._fileName = (string)results?.ExtendedProperties["FileName"];
