@@ -17,7 +17,7 @@ namespace Sage.Data.CRE
       this._description = row["Description"].ToString();
     }
 
-    #region IAlphaListItemSet
+    #region IAlphaListItem Members
 
     public string Abbreviation
     {
