@@ -561,8 +561,7 @@ namespace Sage.Data.CRE
               {
                 dtEntityMapping.ReadXml(xmlMappingStoragePathStm);
 
-                var fieldCode = this.CorrespondenceCode;
-                string filter = $"FieldCode={fieldCode}";
+                string filter = $"FieldCode={this.CorrespondenceCode}";
                 DataRow[] rows = dtEntityMapping.Select(filter);
                 if (rows.Length > 0)
                 {

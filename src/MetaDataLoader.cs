@@ -155,7 +155,7 @@ namespace Sage.Data.CRE
       // The connection string is part of the key, so switching company or database gives a fresh
       // cache instead of stale entries. Core connections add no string and share one entry per
       // table.
-      string key = $"{tableName}{connectionType.ToString()}{this.GetConnectionInfo(connectionType)}";
+      string key = $"{tableName}{connectionType}{this.GetConnectionInfo(connectionType)}";
       if (_instanceHash[key] == null)
       {
         t = new MetaDataTable(tableName, connectionType);
