@@ -47,7 +47,7 @@ namespace Sage.Data.CRE
           }
           else if (row[col] is DBNull)
           {
-            // Setting null on a bool property throws, so a DBNull flag column breaks construction.
+            // Reflection sets the default for null, so a DBNull flag column reads as false.
             prop.SetValue(this, null, null);
           }
           else
